@@ -1,0 +1,302 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
+using BepInEx;
+using DiskCardGame;
+using HarmonyLib;
+using InscryptionAPI.Card;
+using InscryptionAPI.Saves;
+
+namespace NeedMoreWater.Compat {
+[BepInPlugin(PluginGuid,PluginName,PluginVersion)][BepInDependency(ApiGuid)]
+public sealed class Plugin:BaseUnityPlugin {
+ public const string PluginGuid="Torvanix.NeedMoreWater.Compat",PluginName="NeedMoreWater Compat",PluginVersion="1.1.0",ApiGuid="cyantist.inscryption.api";
+ /// <summary>
+ /// The enum value from the earlier "NMW"/"Aquatic" registration. ModifyCards strips it so marine
+ /// cards carry only the current Aquatic tribe.
+ /// </summary>
+ static Tribe Aquatic; static readonly Tribe PreviousAquatic=InscryptionAPI.Guid.GuidManager.GetEnumValue<Tribe>("NMW","Aquatic");
+ void Awake(){
+  string folder=Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
+  Aquatic=AquaticTribalChoice.Register(folder, Logger);
+  AquaticTotem.Register(Aquatic, folder, Logger);
+  string communionPath=Path.Combine(folder,"Sigils","communion_sig.png");
+  AbilityInfo communion=AbilityManager.New("NMW","Communion","Other friendly creatures that share a tribe with [creature] gain 1 Health.",typeof(Communion),communionPath);
+  communion.powerLevel=2;communion.opponentUsable=true;communion.canStack=false;
+  communion.AddMetaCategories(AbilityMetaCategory.Part1Rulebook);
+  Communion.Id=communion.ability;
+  string lurePath=Path.Combine(folder,"Sigils","lure_sig.png");
+  AbilityInfo lure=AbilityManager.New("NMW","Lure","When [creature] is played, it dies and moves the opposing creature into its former slot.",typeof(Lure),lurePath);
+  lure.powerLevel=4;lure.opponentUsable=false;lure.canStack=false;
+  lure.AddMetaCategories(AbilityMetaCategory.Part1Rulebook);
+  lure.SetPixelAbilityIcon(InscryptionAPI.Helpers.TextureHelper.GetImageAsTexture(Path.Combine(folder,"Sigils","lure_px_sig.png")));
+  Lure.Id=lure.ability;
+  string stalkPath=Path.Combine(folder,"Sigils","stalk_sig.png");
+  AbilityInfo stalk=AbilityManager.New("NMW","Stalk","A card bearing this sigil can strike submerged creatures.",typeof(Stalk),stalkPath);
+  stalk.powerLevel=1;stalk.opponentUsable=true;stalk.canStack=false;
+  stalk.AddMetaCategories(AbilityMetaCategory.Part1Rulebook);
+  Stalk.Id=stalk.ability;
+  AbilityInfo ambush=AbilityManager.New("NMW","Ambush","While submerged, this creature deals 1 damage to non-Airborne creatures that strike over it.",typeof(Ambush),Path.Combine(folder,"Sigils","ambush_sig.png"));
+  ambush.powerLevel=2;ambush.opponentUsable=true;ambush.canStack=false;
+  ambush.AddMetaCategories(AbilityMetaCategory.Part1Rulebook);
+  Ambush.Id=ambush.ability;
+  AbilityInfo breakwater=AbilityManager.New("NMW","Breakwater","Once per turn, this creature intercepts the first non-Airborne attack that would pass over a friendly submerged creature.",typeof(Breakwater),Path.Combine(folder,"Sigils","breakwater_sig.png"));
+  breakwater.powerLevel=2;breakwater.opponentUsable=true;breakwater.canStack=false;
+  breakwater.AddMetaCategories(AbilityMetaCategory.Part1Rulebook);Breakwater.Id=breakwater.ability;
+  AbilityInfo omen=AbilityManager.New("NMW","Omen","When [creature] is played, opposing queued creatures do not advance during the next opponent turn.",typeof(Omen),Path.Combine(folder,"Sigils","omen_sig.png"));
+  omen.powerLevel=3;omen.opponentUsable=false;omen.canStack=false;
+  omen.AddMetaCategories(AbilityMetaCategory.Part1Rulebook);Omen.Id=omen.ability;
+  AbilityInfo poisoned=AbilityManager.New("NMW","Poisoned","At the end of the player's turn, this creature takes 1 damage.",typeof(Poisoned),Path.Combine(folder,"Sigils","poisoned_sig.png"));
+  poisoned.powerLevel=-2;poisoned.opponentUsable=false;poisoned.canStack=false;
+  poisoned.AddMetaCategories(AbilityMetaCategory.Part1Rulebook);Poisoned.Id=poisoned.ability;
+  AbilityInfo venomous=AbilityManager.New("NMW","Venomous","Creatures damaged by this creature become Poisoned.",typeof(Venomous),Path.Combine(folder,"Sigils","venomous_sig.png"));
+  venomous.powerLevel=2;venomous.opponentUsable=true;venomous.canStack=false;
+  venomous.AddMetaCategories(AbilityMetaCategory.Part1Rulebook);Venomous.Id=venomous.ability;
+  AbilityInfo stinging=AbilityManager.New("NMW","Stinging","When this creature attacks, its target and adjacent creatures become Poisoned.",typeof(Stinging),Path.Combine(folder,"Sigils","stinging_sig.png"));
+  stinging.powerLevel=3;stinging.opponentUsable=true;stinging.canStack=false;
+  stinging.AddMetaCategories(AbilityMetaCategory.Part1Rulebook);Stinging.Id=stinging.ability;
+  AbilityInfo shoal=AbilityManager.New("NMW","Cardumen","When [creature] kills another creature in combat, a copy of itself is created in your hand, or in an empty queue slot if it belongs to your opponent.",typeof(Shoal),Path.Combine(folder,"Sigils","cardumen_sig.png"));
+  // Registered under the "Cardumen" name, but shown in the rulebook as "Shoal".
+  Shoal.Id=shoal.ability;shoal.rulebookName="Shoal";shoal.powerLevel=1;
+  // Priority is set through reflection, only when an int field named "priority" exists. Otherwise
+  // Shoal keeps its default priority.
+  FieldInfo abilityPriority=HarmonyLib.AccessTools.Field(typeof(AbilityInfo),"priority");
+  if(abilityPriority!=null&&abilityPriority.FieldType==typeof(int))abilityPriority.SetValue(shoal,5);
+  shoal.opponentUsable=true;shoal.canStack=false;
+  shoal.AddMetaCategories(AbilityMetaCategory.Part1Rulebook);
+  RefinementDialogue.Register();
+  // Each patch group gets its own Harmony id, so a group can be identified or unpatched without
+  // touching the others.
+  new Harmony("Torvanix.NeedMoreWater.Compat.poison.turn").CreateClassProcessor(typeof(PoisonTurnPatch)).Patch();
+  new Harmony("Torvanix.NeedMoreWater.Compat.poison.damage").CreateClassProcessor(typeof(VenomousDamagePatch)).Patch();
+  var persistence=new Harmony("Torvanix.NeedMoreWater.Compat.poison.persistence");
+  foreach(var type in new[]{typeof(PoisonBattleStartPatch),typeof(PoisonBindPatch),typeof(PoisonTransformPatch),typeof(PoisonDeathPatch),typeof(PoisonCommitPatch),typeof(PoisonCampfireSafetyPatch)})persistence.CreateClassProcessor(type).Patch();
+  new Harmony("Torvanix.NeedMoreWater.Compat.omen").CreateClassProcessor(typeof(OmenQueuePatch)).Patch();
+  new Harmony("Torvanix.NeedMoreWater.Compat.combat").CreateClassProcessor(typeof(SubmergedCombatPatch)).Patch();
+  AbilityManager.ModifyAbilityList+=ModifyAbilities;
+  CardManager.ModifyCardList+=ModifyCards;RegisterSpanishTranslations();Logger.LogInfo("NeedMoreWater compatibility/localisation layer loaded.");
+ }
+ /// <summary>
+ /// Re-syncs the card and starter deck lists after Awake has attached its
+ /// ModifyCardList/ModifyAbilityList handlers.
+ /// </summary>
+ void Start(){CardManager.SyncCardList();InscryptionAPI.Ascension.StarterDeckManager.SyncDeckList();Logger.LogInfo("NeedMoreWater 1.1.0 loaded.");}
+ static List<AbilityManager.FullAbility> ModifyAbilities(List<AbilityManager.FullAbility> abilities){
+  // Adds ability 53 to the Part 1 rulebook only if it is not already there.
+  var shark=abilities.FirstOrDefault(a=>a.Info.ability==(Ability)53);
+  if(shark!=null&&!shark.Info.metaCategories.Contains(AbilityMetaCategory.Part1Rulebook)){shark.Info.AddMetaCategories(AbilityMetaCategory.Part1Rulebook);}
+  return abilities;
+ }
+ List<CardInfo> ModifyCards(List<CardInfo> cards){
+  string[] marine={"Kraken","GreatKraken","SquidBell","SquidCards","SquidMirror","Shark"};
+  string[] identities={
+   "NMW_Anglerfish","NMW_Archerfish","NMW_Betafish","NMW_Catfish","NMW_Crocodile",
+   "NMW_Lionfish","NMW_Piranha","NMW_Pufferfish","NMW_Regalecusglesne","NMW_Rhyzostoma",
+   "NMW_Salmon","NMW_Sturgeon","NMW_Moray"
+  };
+  foreach(var card in cards){
+   if(card==null)continue;
+   // Every list change below checks Contains first, so running the modifier again never duplicates
+   // a tribe or sigil.
+   if(marine.Contains(card.name)||identities.Contains(card.name)){
+    if(card.tribes==null)card.tribes=new List<Tribe>();
+    card.tribes.RemoveAll(t=>t==PreviousAquatic);
+    if(!card.tribes.Contains(Aquatic))card.tribes.Add(Aquatic);
+   }
+   if((card.name=="NMW_Lionfish"||card.name=="NMW_Pufferfish")&&!card.Abilities.Contains(Venomous.Id))card.AddAbilities(Venomous.Id);
+   if(card.name=="NMW_Rhyzostoma"&&!card.Abilities.Contains(Stinging.Id))card.AddAbilities(Stinging.Id);
+   if(card.name=="NMW_Piranha"&&!card.Abilities.Contains(Shoal.Id))card.AddAbilities(Shoal.Id);
+   if((card.name=="NMW_Piranha"||card.name=="NMW_Crocodile")&&!card.Abilities.Contains(Stalk.Id))card.AddAbilities(Stalk.Id);
+   if(card.name=="NMW_Regalecusglesne"&&!card.Abilities.Contains(Omen.Id))card.AddAbilities(Omen.Id);
+   if(card.name=="NMW_Sturgeon"&&!card.Abilities.Contains(Breakwater.Id))card.AddAbilities(Breakwater.Id);
+   if(card.name=="NMW_Moray"&&!card.Abilities.Contains(Ambush.Id))card.AddAbilities(Ambush.Id);
+   if(card.name=="NMW_Anglerfish"&&!card.Abilities.Contains(Lure.Id))card.AddAbilities(Lure.Id);
+   if((card.name=="NMW_Betafish"||card.name=="NMW_Regalecusglesne")&&!card.Abilities.Contains(Communion.Id))card.AddAbilities(Communion.Id);
+  }
+  // NMW_Salmon reuses the base Salmon pixel portrait only when both cards are in the list.
+  CardInfo originalSalmon=cards.FirstOrDefault(c=>c!=null&&c.name=="Salmon");
+  CardInfo nmwSalmon=cards.FirstOrDefault(c=>c!=null&&c.name=="NMW_Salmon");
+  if(originalSalmon!=null&&nmwSalmon!=null)nmwSalmon.pixelPortrait=originalSalmon.pixelPortrait;
+  return cards;
+ }
+ static void RegisterSpanishTranslations(){
+  T("poisoned_name","Poisoned","Envenenado");
+  T("poisoned_desc","At the end of the player's turn, this creature takes 1 damage.","Al finalizar el turno del jugador, esta criatura recibe 1 punto de daño.");
+  T("venomous_name","Venomous","Venenoso");
+  T("venomous_desc","Creatures damaged by this creature become Poisoned.","Las criaturas dañadas por esta criatura adquieren Envenenado.");
+  T("stinging_name","Stinging","Urticante");
+  T("stinging_desc","When this creature attacks, its target and adjacent creatures become Poisoned.","Cuando esta criatura ataca, su objetivo y las criaturas adyacentes a este adquieren Envenenado.");
+  T("omen_name","Omen","Presagio");
+  T("omen_desc","When [creature] is played, opposing queued creatures do not advance during the next opponent turn.","Cuando se juega [creature], las criaturas enemigas en espera no avanzan durante el siguiente turno del oponente.");
+  T("breakwater_name","Breakwater","Rompeolas");
+  T("breakwater_desc","Once per turn, this creature intercepts the first non-Airborne attack that would pass over a friendly submerged creature.","Una vez por turno, esta criatura intercepta el primer ataque no volador que atravesaría a una criatura sumergida aliada.");
+  T("stalk_name","Stalk","Acecho");
+  T("stalk_desc","A card bearing this sigil can strike submerged creatures.","Una carta con este sello puede atacar a criaturas sumergidas.");
+  T("ambush_name","Ambush","Emboscada");
+  T("ambush_desc","While submerged, this creature deals 1 damage to non-Airborne creatures that strike over it.","Mientras está sumergida, esta criatura inflige 1 punto de daño a las criaturas no voladoras que ataquen por encima de ella.");
+  T("lure_name","Lure","Señuelo");
+  T("lure_desc","When [creature] is played, it dies and moves the opposing creature into its former slot.","Cuando se juega [creature], muere y atrae a la criatura enfrentada a su posición.");
+  T("communion_name","Communion","Comunión");
+  T("communion_desc","Other friendly creatures that share a tribe with [creature] gain 1 Health.","Las demás criaturas aliadas que compartan tribu con [creature] obtienen 1 punto de salud adicional.");
+  T("depths_deck","The Depths","Las Profundidades");
+  T("shoal_name","Shoal","Cardumen");
+  T("shoal_desc","When [creature] kills another creature in combat, a copy of itself is created in your hand, or in an empty queue slot if it belongs to your opponent.","Cuando [creature] mata a otra criatura en combate, se crea una copia de sí misma en tu mano, o en una casilla libre de la fila de espera si pertenece a tu adversario.");
+  T("aquatic_tribe","Aquatic","Acuática");
+ }
+ static void T(string id,string original,string translation){
+  // Keys become "NMW_" + id under this plugin's GUID. For example, "poisoned_name" becomes
+  // "NMW_poisoned_name".
+  InscryptionAPI.Localizing.LocalizationManager.Translate(PluginGuid,"NMW_"+id,original,translation,Language.Spanish);
+ }
+}
+
+/// <summary>
+/// Tracks poison effects across rest stops. Eating a mildly poisonous card makes the next campfire
+/// act as if the survivors were dead (a "sick" fire). The fire after that is a recovery fire. All
+/// of this has effect only while PoisonCombat.Active is true.
+/// </summary>
+internal static class PoisonCampfire{
+ private const string SickKey="SurvivorsSickNextCampfire";
+ private const string RecoveryKey="SurvivorsRecoveredNextCampfire";
+ internal static bool InCampfire,SafeThisFire;private static bool RecoveryThisFire;
+ private static readonly BepInEx.Logging.ManualLogSource Log=BepInEx.Logging.Logger.CreateLogSource("NMW Campfire");
+ /// <summary>
+ /// Stored in the run save as 0/1, so a pending sickness survives saving and reloading within the
+ /// same run.
+ /// </summary>
+ private static bool PendingSickness{get{return ModdedSaveManager.RunState.GetValueAsInt(
+  Plugin.PluginGuid,SickKey)!=0;}set{ModdedSaveManager.RunState.SetValue(
+  Plugin.PluginGuid,SickKey,value?1:0);}}
+ private static bool PendingRecovery{get{return ModdedSaveManager.RunState.GetValueAsInt(
+  Plugin.PluginGuid,RecoveryKey)!=0;}set{ModdedSaveManager.RunState.SetValue(
+  Plugin.PluginGuid,RecoveryKey,value?1:0);}}
+ /// <summary>
+ /// Only the two intro ids are ever replaced, and only inside a fire that BeginEffectiveDead has
+ /// marked sick or recovering.
+ /// </summary>
+ internal static string SelectIntro(string vanilla){
+  if(!PoisonCombat.Active||!InCampfire)return vanilla;
+  if(vanilla=="StatBoostSurvivorsDead"&&SafeThisFire)return RefinementDialogue.LocalId("SickFire");
+  if(vanilla=="StatBoostIntro"&&RecoveryThisFire)return RefinementDialogue.LocalId("RecoveredFire");
+  return vanilla;
+ }
+ /// <summary>
+ /// Must run once, at the start of each fire. Sickness takes precedence over recovery, so both are
+ /// never set for the same fire. If the survivors are actually dead, both pending flags are
+ /// dropped.
+ /// </summary>
+ internal static bool BeginEffectiveDead(bool dead){
+  InCampfire=PoisonCombat.Active;
+  SafeThisFire=InCampfire&&!dead&&PendingSickness;
+  RecoveryThisFire=InCampfire&&!dead&&!SafeThisFire&&PendingRecovery;
+  if(InCampfire&&dead){PendingSickness=false;PendingRecovery=false;}
+  return EffectiveDead(dead);
+ }
+ /// <summary>
+ /// Called once the fire's sequence is done. A sick fire schedules recovery for the next fire, and
+ /// a recovery fire clears it. The static flags are always reset, even when poison is inactive.
+ /// </summary>
+ internal static void FinishFire(){
+  if(InCampfire&&PoisonCombat.Active){
+   if(RunState.Run.survivorsDead){PendingSickness=false;PendingRecovery=false;}
+   else if(SafeThisFire){PendingSickness=false;PendingRecovery=true;}
+   else if(RecoveryThisFire)PendingRecovery=false;
+  }
+  InCampfire=SafeThisFire=RecoveryThisFire=false;
+ }
+ /// <summary>
+ /// During a sick fire every survivorsDead read returns true, even though the run state still says
+ /// false.
+ /// </summary>
+ internal static bool EffectiveDead(bool dead)
+  {return dead||(PoisonCombat.Active&&InCampfire&&SafeThisFire);}
+ /// <summary>
+ /// Returns 2 (kills the survivors) for trait 19, ability 4, Venomous or Stinging. Returns 1
+ /// (sickness) for Poisoned. Returns 0 for anything else or for null. The fatal checks come first,
+ /// so a Venomous card that is also Poisoned counts as 2.
+ /// </summary>
+ internal static int Effect(CardInfo card){
+  if(card==null)return 0;
+  if(card.HasTrait((Trait)19)||card.HasAbility((Ability)4)
+   ||card.HasAbility(Venomous.Id)||card.HasAbility(Stinging.Id))return 2;
+  return card.HasAbility(Poisoned.Id)?1:0;
+ }
+ internal static void RemoveEatenCard(CardCollectionInfo deck,CardInfo card){
+  // The effect is read before the card is removed, and the removal always happens, even when
+  // poison is inactive.
+  bool active=PoisonCombat.Active;int rule=active?Effect(card):0;deck.RemoveCard(card);
+  if(!active)return;
+  // A fatal card clears any pending sickness or recovery. A mild card never schedules sickness if
+  // the survivors are already dead.
+  if(rule==2){RunState.Run.survivorsDead=true;PendingSickness=false;PendingRecovery=false;}
+  else if(rule==1&&!RunState.Run.survivorsDead)PendingSickness=true;
+ }
+ internal static float ForceTestRoll(float value){return value;}
+ internal static void ReportPatch(int safety,int eaten,int roll,int finish){
+  if(safety!=5||eaten!=1||roll!=1||finish!=1)Log.LogWarning("NMW campfire patch: unexpected instruction counts; check before testing");
+ }
+}
+
+[HarmonyPatch]
+internal static class PoisonCampfireSafetyPatch{
+ /// <summary>
+ /// StatBoostSequence is an iterator, so its body runs in the compiler-generated MoveNext. That is
+ /// the method that has to be patched.
+ /// </summary>
+ static System.Reflection.MethodBase TargetMethod(){
+  return HarmonyLib.AccessTools.EnumeratorMoveNext(HarmonyLib.AccessTools.Method(typeof(CardStatBoostSequencer),"StatBoostSequence"));
+ }
+ /// <summary>
+ /// Rewrites the campfire coroutine so poison can change its outcome. Each hook is counted so that
+ /// ReportPatch can warn when the game's code no longer matches the expected shape.
+ /// </summary>
+ static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions){
+  var intro=HarmonyLib.AccessTools.Method(typeof(PoisonCampfire),nameof(PoisonCampfire.SelectIntro));
+  var begin=HarmonyLib.AccessTools.Method(typeof(PoisonCampfire),nameof(PoisonCampfire.BeginEffectiveDead));
+  var finish=HarmonyLib.AccessTools.Method(typeof(PoisonCampfire),nameof(PoisonCampfire.FinishFire));
+  var safe=HarmonyLib.AccessTools.Method(typeof(PoisonCampfire),nameof(PoisonCampfire.EffectiveDead));
+  var eaten=HarmonyLib.AccessTools.Method(typeof(PoisonCampfire),nameof(PoisonCampfire.RemoveEatenCard));
+  var roll=HarmonyLib.AccessTools.Method(typeof(PoisonCampfire),nameof(PoisonCampfire.ForceTestRoll));
+  var safetyCount=0;var eatenCount=0;var rollCount=0;var finishCount=0;
+  foreach(var ins in instructions){
+   // Any RemoveCard(CardInfo) call on a CardCollectionInfo becomes a static call to
+   // RemoveEatenCard(deck, card). The instance call already leaves deck and card on the stack in
+   // that order, so only the opcode and operand change. Exactly one match is expected.
+   if((ins.opcode==OpCodes.Call||ins.opcode==OpCodes.Callvirt)&&ins.operand is MethodInfo entryEatMethod
+    &&entryEatMethod.Name==nameof(CardCollectionInfo.RemoveCard)&&entryEatMethod.DeclaringType!=null
+    &&typeof(CardCollectionInfo).IsAssignableFrom(entryEatMethod.DeclaringType)
+    &&entryEatMethod.ReturnType==typeof(void)){var eatParams=entryEatMethod.GetParameters();
+     if(eatParams.Length==1&&eatParams[0].ParameterType==typeof(CardInfo)){ins.opcode=OpCodes.Call;ins.operand=eaten;++eatenCount;}}
+   yield return ins;
+   // Right after either intro dialogue id is pushed, SelectIntro takes it and pushes back either
+   // the same id or a replacement. The stack depth stays the same.
+   if(ins.opcode==OpCodes.Ldstr&&ins.operand is string stat&&(stat=="StatBoostSurvivorsDead"||stat=="StatBoostIntro"))
+    yield return new CodeInstruction(OpCodes.Call,intro);
+   // Every survivorsDead read is passed through a bool-to-bool filter. The first read also sets up
+   // this fire's state through BeginEffectiveDead, and later reads only re-check it. Five reads
+   // are expected, so adding or reordering reads in the game changes which one does the setup.
+   if(ins.opcode==OpCodes.Ldfld&&ins.operand is FieldInfo field&&field.Name==nameof(RunState.survivorsDead)
+    &&field.FieldType==typeof(bool)){++safetyCount;yield return new CodeInstruction(OpCodes.Call,safetyCount==1?begin:safe);}
+   // The SeededRandom float result is run through ForceTestRoll, which returns it unchanged. One
+   // match is expected.
+   if((ins.opcode==OpCodes.Call||ins.opcode==OpCodes.Callvirt)&&ins.operand is MethodInfo rng
+    &&rng.Name=="Value"&&rng.DeclaringType!=null&&rng.DeclaringType.Name=="SeededRandom"
+    &&rng.ReturnType==typeof(float)){++rollCount;yield return new CodeInstruction(OpCodes.Call,roll);}
+   // FinishFire is inserted after SetMechanicLearned. It takes and returns nothing, so the stack
+   // is undisturbed. One match is expected.
+   if((ins.opcode==OpCodes.Call||ins.opcode==OpCodes.Callvirt)&&ins.operand is MethodInfo learned
+    &&learned.DeclaringType==typeof(ProgressionData)&&learned.Name=="SetMechanicLearned"
+    &&learned.ReturnType==typeof(void)){++finishCount;yield return new CodeInstruction(OpCodes.Call,finish);}
+  }
+  // Expected counts are 5 survivorsDead reads, 1 RemoveCard, 1 roll and 1 SetMechanicLearned. Any
+  // other result only logs a warning. The patch still applies.
+  PoisonCampfire.ReportPatch(safetyCount,eatenCount,rollCount,finishCount);
+ }
+}
+public sealed class Poisoned:AbilityBehaviour{
+ public const string Description="At the end of the player's turn, this creature takes 1 damage.";
+ public static Ability Id;public override Ability Ability=>Id;
+}
+}
