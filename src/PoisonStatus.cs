@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -299,4 +300,88 @@ public sealed class Poisoned:AbilityBehaviour{
  public const string Description="At the end of the player's turn, this creature takes 1 damage.";
  public static Ability Id;public override Ability Ability=>Id;
 }
+public sealed class Venomous:AbilityBehaviour{
+ public const string Description="Creatures damaged by this creature become Poisoned.";
+ public static Ability Id;public override Ability Ability=>Id;
+}
+public sealed class Stinging:AbilityBehaviour{
+ public const string Description="When this creature attacks, its target and adjacent creatures become Poisoned.";
+ public static Ability Id;public override Ability Ability=>Id;
+ public override bool RespondsToSlotTargetedForAttack(CardSlot slot,PlayableCard attacker)=>attacker==Card;
+ public override IEnumerator OnSlotTargetedForAttack(CardSlot slot,PlayableCard attacker){
+  yield return PreSuccessfulTriggerSequence();
+  // The targeted slot and the slots beside it, all on the target's side.
+  var side=Singleton<BoardManager>.Instance.GetSlots(slot.IsPlayerSlot);int at=side.IndexOf(slot);
+  for(int i=at-1;i<=at+1;i++)if(i>=0&&i<side.Count)PoisonCombat.Poison(side[i].Card);
+ }
+}
+
+/// <summary>
+/// Poison in battle, and the deck cards it sticks to. Each creature drawn from the run's deck is bound
+/// to its deck card; a bound creature that is Poisoned when it dies or when the battle ends makes its
+/// deck card carry Poisoned after the battle.
+/// </summary>
+internal static class PoisonCombat{
+ internal static bool Active=>SaveManager.SaveFile!=null&&SaveFile.IsAscension;
+ private static readonly Dictionary<PlayableCard,CardInfo> Bound=new();private static readonly HashSet<CardInfo> Pending=new();
+ /// <summary>Poisoned is a battle mod, given once however often the creature is poisoned.</summary>
+ internal static void Poison(PlayableCard card){
+  if(card!=null&&!card.Dead&&!card.HasAbility(Poisoned.Id))card.AddTemporaryMod(new CardModificationInfo(Poisoned.Id));
+ }
+ internal static void Reset(){Bound.Clear();Pending.Clear();}
+ internal static void Bind(PlayableCard card,CardInfo deckCard){Bound[card]=deckCard;}
+ internal static void Keep(PlayableCard card){if(card.HasAbility(Poisoned.Id)&&Bound.TryGetValue(card,out var deckCard))Pending.Add(deckCard);}
+ internal static void Commit(){
+  foreach(var card in Singleton<BoardManager>.Instance.AllCards())Keep(card);
+  foreach(var deckCard in Pending)if(!deckCard.HasAbility(Poisoned.Id))deckCard.mods.Add(new CardModificationInfo(Poisoned.Id));
+  Reset();
+ }
+}
+
+/// <summary>
+/// When the player's turn is over, each Poisoned creature on the board takes 1 damage. The turn is a
+/// coroutine, so the damage is chained after it.
+/// </summary>
+[HarmonyPatch(typeof(TurnManager),nameof(TurnManager.PlayerTurn))]
+internal static class PoisonTurnPatch{
+ static void Postfix(ref IEnumerator __result){__result=Turn(__result);}
+ static IEnumerator Turn(IEnumerator turn){
+  yield return turn;
+  foreach(var card in Singleton<BoardManager>.Instance.AllCards())if(!card.Dead&&card.HasAbility(Poisoned.Id))yield return card.TakeDamage(1,null);
+ }
+}
+[HarmonyPatch(typeof(PlayableCard),nameof(PlayableCard.TakeDamage))]
+internal static class VenomousDamagePatch{
+ static void Postfix(PlayableCard __instance,PlayableCard attacker,ref IEnumerator __result){__result=Damage(__result,__instance,attacker);}
+ // Poison skips a creature that the damage killed.
+ static IEnumerator Damage(IEnumerator damage,PlayableCard card,PlayableCard attacker){
+  yield return damage;
+  if(attacker!=null&&attacker.HasAbility(Venomous.Id))PoisonCombat.Poison(card);
+ }
+}
+[HarmonyPatch(typeof(TurnManager),nameof(TurnManager.SetupPhase))]
+internal static class PoisonBattleStartPatch{static void Prefix(){PoisonCombat.Reset();}}
+/// <summary>
+/// Only a card of the run's deck is bound: a copy or an opponent's creature comes from no deck card.
+/// </summary>
+[HarmonyPatch(typeof(CardSpawner),nameof(CardSpawner.SpawnPlayableCard))]
+internal static class PoisonBindPatch{
+ static void Postfix(CardInfo info,PlayableCard __result){if(RunState.Run.playerDeck.Cards.Contains(info))PoisonCombat.Bind(__result,info);}
+}
+/// <summary>
+/// A transform drops the creature's battle mods, so a Poisoned creature is poisoned again as its new
+/// self, and stays bound to its deck card.
+/// </summary>
+[HarmonyPatch(typeof(PlayableCard),nameof(PlayableCard.TransformIntoCard))]
+internal static class PoisonTransformPatch{
+ static void Prefix(PlayableCard __instance,out bool __state){__state=__instance.HasAbility(Poisoned.Id);}
+ static void Postfix(PlayableCard __instance,bool __state){if(__state)PoisonCombat.Poison(__instance);}
+}
+[HarmonyPatch(typeof(PlayableCard),nameof(PlayableCard.Die))]
+internal static class PoisonDeathPatch{
+ // Kept before the creature leaves the board, since the battle's end only sees creatures still on it.
+ static void Prefix(PlayableCard __instance){if(!__instance.Dead)PoisonCombat.Keep(__instance);}
+}
+[HarmonyPatch(typeof(TurnManager),nameof(TurnManager.CleanupPhase))]
+internal static class PoisonCommitPatch{static void Prefix(){PoisonCombat.Commit();}}
 }

@@ -11,6 +11,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using BepInEx.Logging;
 using InscryptionAPI.Helpers;
+using InscryptionAPI.Saves;
 using InscryptionAPI.Triggers;
 using UnityEngine;
 
@@ -467,5 +468,100 @@ internal static class OmenQueuePatch
     private static IEnumerator Empty()
     {
         yield break;
+    }
+}
+
+public sealed class Stalk : AbilityBehaviour
+{
+    public const string Description = "A card bearing this sigil can strike submerged creatures.";
+    public static Ability Id;
+    public override Ability Ability => Id;
+}
+
+public sealed class Shoal : AbilityBehaviour
+{
+    public const string Description = "When [creature] kills another creature in combat, a copy of itself is created in your hand, or in an empty queue slot if it belongs to your opponent.";
+    public static Ability Id;
+    public override Ability Ability => Id;
+
+    public override bool RespondsToOtherCardDie(PlayableCard card, CardSlot deathSlot, bool fromCombat, PlayableCard killer) =>
+        fromCombat && killer != null && killer == Card;
+
+    public override IEnumerator OnOtherCardDie(PlayableCard card, CardSlot deathSlot, bool fromCombat, PlayableCard killer)
+    {
+        yield return PreSuccessfulTriggerSequence();
+        if (!Card.OpponentCard)
+        {
+            yield return Singleton<PlayerHand>.Instance.AddCardToHand(CardSpawner.SpawnPlayableCard(Card.Info));
+            yield break;
+        }
+        // The opponent's copy takes the first slot with nothing queued for it. With every queue slot
+        // taken, no copy is made.
+        var opponent = Singleton<TurnManager>.Instance.Opponent;
+        var slot = Singleton<BoardManager>.Instance.GetSlots(false).FirstOrDefault(s => !opponent.Queue.Exists(q => q.QueuedSlot == s));
+        if (slot != null) yield return opponent.QueueCard(Card.Info, slot);
+    }
+}
+
+/// <summary>
+/// The game's attack passes over a submerged creature and hits its owner. Breakwater may take the
+/// attack first, a Stalk attacker strikes the submerged creature instead, and an Ambush creature
+/// hits back at whatever passed over it.
+/// </summary>
+[HarmonyPatch(typeof(CombatPhaseManager), nameof(CombatPhaseManager.SlotAttackSlot))]
+internal static class SubmergedCombatPatch
+{
+    private static void Prefix(CardSlot attackingSlot, ref CardSlot opposingSlot) => Breakwater.TryRedirect(attackingSlot, ref opposingSlot);
+
+    private static void Postfix(CardSlot attackingSlot, CardSlot opposingSlot, ref IEnumerator __result) =>
+        __result = Attack(__result, attackingSlot.Card, opposingSlot.Card);
+
+    private static IEnumerator Attack(IEnumerator attack, PlayableCard attacker, PlayableCard target)
+    {
+        bool over = attacker != null && target != null && target.FaceDown && target.HasAbility(Ability.Submerge) &&
+            !attacker.HasAbility(Ability.Flying);
+        if (over && attacker.HasAbility(Stalk.Id))
+        {
+            yield return target.TakeDamage(attacker.Attack, attacker);
+            yield break;
+        }
+        yield return attack;
+        if (over && !attacker.Dead && target.HasAbility(Ambush.Id))
+            yield return attacker.TakeDamage(1, target);
+    }
+}
+
+/// <summary>
+/// The plug-in's own dialogue events: the campfire's sick and recovered intros, and the first sight of
+/// Lure and Omen.
+/// </summary>
+internal static class RefinementDialogue
+{
+    private static readonly Dictionary<string, string[]> Lines = new()
+    {
+        ["SickFire"] = new[] { "The survivors huddle by the fire, pale and shaking.", "Whatever they ate has not agreed with them." },
+        ["RecoveredFire"] = new[] { "The survivors have recovered from their sickness.", "They look hungry again." },
+        ["Lure"] = new[] { "A light sways in the dark water...", "and draws its prey close." },
+        ["Omen"] = new[] { "An ill omen rises from the depths.", "The creatures waiting across the board hold still." }
+    };
+
+    internal static string LocalId(string name) => "NMW_" + name;
+
+    internal static void Register()
+    {
+        foreach (var entry in Lines)
+            DialogueDataUtil.Events.Add(new DialogueEvent { id = LocalId(entry.Key), mainLines = entry.Value.ToList() });
+    }
+
+    /// <summary>
+    /// An event plays the first time in a run only. The run's modded save data remembers it, as it
+    /// does the campfire's flags.
+    /// </summary>
+    internal static IEnumerator Discover(string name)
+    {
+        string key = "Discovered" + name;
+        if (ModdedSaveManager.RunState.GetValueAsInt(Plugin.PluginGuid, key) != 0) yield break;
+        ModdedSaveManager.RunState.SetValue(Plugin.PluginGuid, key, 1);
+        yield return Singleton<TextDisplayer>.Instance.PlayDialogueEvent(LocalId(name));
     }
 }
