@@ -34,6 +34,7 @@ public class SigilTests : GameTest
         Assert.False(prey.OpponentCard);
         Assert.False(prey.FaceDown);
         Assert.Equal(new[] { RefinementDialogue.LocalId("Lure") }, Played);
+        Assert.NotEmpty(DialogueDataUtil.Events.Single(e => e.id == Played[0]).mainLines);
         Assert.True(Play(Info("NMW_Anglerfish", 0, 1, Lure.Id), 2).Dead);
         Assert.Null(Board.GetSlots(true)[2].Card);
     }
