@@ -485,7 +485,7 @@ public sealed class Shoal : AbilityBehaviour
     public override Ability Ability => Id;
 
     public override bool RespondsToOtherCardDie(PlayableCard card, CardSlot deathSlot, bool fromCombat, PlayableCard killer) =>
-        fromCombat && killer != null && killer == Card;
+        fromCombat && killer == Card;
 
     public override IEnumerator OnOtherCardDie(PlayableCard card, CardSlot deathSlot, bool fromCombat, PlayableCard killer)
     {
