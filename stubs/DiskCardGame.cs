@@ -241,6 +241,11 @@ namespace DiskCardGame
         public List<CardSlot> GetSlots(bool getPlayerSlots) => getPlayerSlots ? playerSlots : opponentSlots;
         public List<PlayableCard> AllCards() => playerSlots.Concat(opponentSlots).Where(s => s.Card != null).Select(s => s.Card).ToList();
 
+        public void ClearBoard()
+        {
+            foreach (var card in AllCards()) { card.Slot.Card = null; card.Slot = null; }
+        }
+
         public IEnumerator AssignCardToSlot(PlayableCard card, CardSlot slot, float transitionDuration = 0.1f, Action tweenCompleteCallback = null, bool resolveTriggers = true)
         {
             if (card.Slot != null) card.Slot.Card = null;
@@ -327,7 +332,7 @@ namespace DiskCardGame
             GameEnding = false;
             TurnNumber = 0;
             Opponent = new Opponent();
-            foreach (var card in Singleton<BoardManager>.Instance.AllCards()) { card.Slot.Card = null; card.Slot = null; }
+            Singleton<BoardManager>.Instance.ClearBoard();
             Singleton<PlayerHand>.Instance.CardsInHand.Clear();
             Singleton<CardDrawPiles>.Instance.Deck = new List<CardInfo>(RunState.Run.playerDeck.Cards);
             IsSetupPhase = false;
@@ -355,7 +360,7 @@ namespace DiskCardGame
         public IEnumerator CleanupPhase()
         {
             GameEnding = true;
-            foreach (var card in Singleton<BoardManager>.Instance.AllCards()) { card.Slot.Card = null; card.Slot = null; }
+            Singleton<BoardManager>.Instance.ClearBoard();
             yield break;
         }
     }
