@@ -80,7 +80,7 @@ public sealed class Plugin:BaseUnityPlugin {
  /// Re-syncs the card and starter deck lists after Awake has attached its
  /// ModifyCardList/ModifyAbilityList handlers.
  /// </summary>
- void Start(){CardManager.SyncCardList();InscryptionAPI.Ascension.StarterDeckManager.SyncDeckList();Logger.LogInfo("NeedMoreWater 1.1.0 loaded.");}
+ void Start(){CardManager.SyncCardList();InscryptionAPI.Ascension.StarterDeckManager.SyncDeckList();Logger.LogInfo("NeedMoreWater "+PluginVersion+" loaded.");}
  static List<AbilityManager.FullAbility> ModifyAbilities(List<AbilityManager.FullAbility> abilities){
   // Adds ability 53 to the Part 1 rulebook only if it is not already there.
   var shark=abilities.FirstOrDefault(a=>a.Info.ability==(Ability)53);

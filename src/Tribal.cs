@@ -131,7 +131,7 @@ internal static class AquaticTotem
 
             // A null result throws, so the catch below destroys the storage and the half-built top
             // with it.
-            if (TotemManager.NewTopPiece<CustomIconTotemTopPiece>("AquaticTentacle", "Torvanix.NeedMoreWater.Compat", tribe, top) is null)
+            if (TotemManager.NewTopPiece<CustomIconTotemTopPiece>("AquaticTentacle", Plugin.PluginGuid, tribe, top) is null)
                 throw new InvalidOperationException("API declined to register AquaticTentacle");
 
             log.LogInfo("NMW totem registered: build=DEV-011, tribe=" + tribe +
@@ -315,7 +315,7 @@ internal static class AquaticTribalChoice
             // A null card back leaves the choice of card back to TribeManager.Add.
             cardBack = null;
         }
-        return TribeManager.Add("Torvanix.NeedMoreWater.Compat", "Aquatic", icon, true, cardBack);
+        return TribeManager.Add(Plugin.PluginGuid, "Aquatic", icon, true, cardBack);
     }
 }
 
