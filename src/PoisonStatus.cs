@@ -60,7 +60,7 @@ public sealed class Plugin:BaseUnityPlugin {
   Shoal.Id=shoal.ability;shoal.rulebookName="Shoal";shoal.powerLevel=1;
   // Priority is set through reflection, only when an int field named "priority" exists. Otherwise
   // Shoal keeps its default priority.
-  FieldInfo abilityPriority=HarmonyLib.AccessTools.Field(typeof(AbilityInfo),"priority");
+  FieldInfo abilityPriority=AccessTools.Field(typeof(AbilityInfo),"priority");
   if(abilityPriority!=null&&abilityPriority.FieldType==typeof(int))abilityPriority.SetValue(shoal,5);
   shoal.opponentUsable=true;shoal.canStack=false;
   shoal.AddMetaCategories(AbilityMetaCategory.Part1Rulebook);
@@ -243,20 +243,20 @@ internal static class PoisonCampfireSafetyPatch{
  /// StatBoostSequence is an iterator, so its body runs in the compiler-generated MoveNext. That is
  /// the method that has to be patched.
  /// </summary>
- static System.Reflection.MethodBase TargetMethod(){
-  return HarmonyLib.AccessTools.EnumeratorMoveNext(HarmonyLib.AccessTools.Method(typeof(CardStatBoostSequencer),"StatBoostSequence"));
+ static MethodBase TargetMethod(){
+  return AccessTools.EnumeratorMoveNext(AccessTools.Method(typeof(CardStatBoostSequencer),"StatBoostSequence"));
  }
  /// <summary>
  /// Rewrites the campfire coroutine so poison can change its outcome. Each hook is counted so that
  /// ReportPatch can warn when the game's code no longer matches the expected shape.
  /// </summary>
  static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions){
-  var intro=HarmonyLib.AccessTools.Method(typeof(PoisonCampfire),nameof(PoisonCampfire.SelectIntro));
-  var begin=HarmonyLib.AccessTools.Method(typeof(PoisonCampfire),nameof(PoisonCampfire.BeginEffectiveDead));
-  var finish=HarmonyLib.AccessTools.Method(typeof(PoisonCampfire),nameof(PoisonCampfire.FinishFire));
-  var safe=HarmonyLib.AccessTools.Method(typeof(PoisonCampfire),nameof(PoisonCampfire.EffectiveDead));
-  var eaten=HarmonyLib.AccessTools.Method(typeof(PoisonCampfire),nameof(PoisonCampfire.RemoveEatenCard));
-  var roll=HarmonyLib.AccessTools.Method(typeof(PoisonCampfire),nameof(PoisonCampfire.ForceTestRoll));
+  var intro=AccessTools.Method(typeof(PoisonCampfire),nameof(PoisonCampfire.SelectIntro));
+  var begin=AccessTools.Method(typeof(PoisonCampfire),nameof(PoisonCampfire.BeginEffectiveDead));
+  var finish=AccessTools.Method(typeof(PoisonCampfire),nameof(PoisonCampfire.FinishFire));
+  var safe=AccessTools.Method(typeof(PoisonCampfire),nameof(PoisonCampfire.EffectiveDead));
+  var eaten=AccessTools.Method(typeof(PoisonCampfire),nameof(PoisonCampfire.RemoveEatenCard));
+  var roll=AccessTools.Method(typeof(PoisonCampfire),nameof(PoisonCampfire.ForceTestRoll));
   var safetyCount=0;var eatenCount=0;var rollCount=0;var finishCount=0;
   foreach(var ins in instructions){
    // Any RemoveCard(CardInfo) call on a CardCollectionInfo becomes a static call to
