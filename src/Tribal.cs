@@ -134,7 +134,7 @@ internal static class AquaticTotem
             if (TotemManager.NewTopPiece<CustomIconTotemTopPiece>("AquaticTentacle", Plugin.PluginGuid, tribe, top) is null)
                 throw new InvalidOperationException("API declined to register AquaticTentacle");
 
-            log.LogInfo("NMW totem registered: build=DEV-011, tribe=" + tribe +
+            log.LogInfo("NMW totem registered: tribe=" + tribe +
                 ", vertices=" + mesh.vertexCount +
                 ", templateHeight=" + bounds.size.y +
                 ", visualScale=" + scale +
