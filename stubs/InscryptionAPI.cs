@@ -101,7 +101,6 @@ namespace InscryptionAPI.Card
         public class FullAbility
         {
             public AbilityInfo Info;
-            public Type AbilityBehavior;
         }
 
         public static event Func<List<FullAbility>, List<FullAbility>> ModifyAbilityList;
@@ -123,11 +122,7 @@ namespace InscryptionAPI.Card
         /// <summary>The game's abilities pass through every handler, and what they return becomes the game's list.</summary>
         public static void SyncAbilityList()
         {
-            var list = AbilitiesUtil.AllData.Select(i => new FullAbility
-            {
-                Info = i,
-                AbilityBehavior = AbilitiesUtil.Behaviours.GetValueOrDefault(i.ability)
-            }).ToList();
+            var list = AbilitiesUtil.AllData.Select(i => new FullAbility { Info = i }).ToList();
             foreach (Func<List<FullAbility>, List<FullAbility>> handler in ModifyAbilityList?.GetInvocationList() ?? Array.Empty<Delegate>())
                 list = handler(list);
             AbilitiesUtil.AllData = list.Select(a => a.Info).ToList();
